@@ -180,6 +180,10 @@ public class AutoSaveModule : EverestModule
 
 	public static void DoSave()
 	{
+		if (Engine.Scene is Level level)
+		{
+			TrySave(level, 0f, ignoreMin: true);
+		}
 	}
 
 	private static void _eventAfterLevelUpdate(Level level)
