@@ -298,7 +298,7 @@ public class AutoSaveModule : EverestModule
 
 	private static void _eventLevelTransition(Level level, LevelData next, Vector2 direction)
 	{
-		if (Settings.SaveOnRoomLoad)
+		if (Settings.SaveOnRoomLoad || TryToSave)
 		{
 			DidTransition = true;
 		}
