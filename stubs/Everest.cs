@@ -98,7 +98,7 @@ public static class Logger
 	/// <summary>
 	/// The lowest level printed for each tag prefix; the longest matching prefix counts, and Info without one.
 	/// </summary>
-	public static readonly Dictionary<string, LogLevel> Levels = new();
+	private static readonly Dictionary<string, LogLevel> Levels = new();
 
 	public static void SetLogLevel(string tagPrefix, LogLevel level)
 	{

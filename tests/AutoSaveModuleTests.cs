@@ -36,6 +36,7 @@ public class AutoSaveModuleTests : IDisposable
 		UserIO.Saves.Clear();
 		UserIO.Saving = SaveLoadIcon.OnScreen = MInput.Keyboard.AnyKeyDown = false;
 		MInput.Mouse.CurrentState = default;
+		MInput.GamePads[3].Attached = false;
 		Engine.RawDeltaTime = 0.5f;
 		Engine.Scene = level;
 		module.CreateModSettings();
