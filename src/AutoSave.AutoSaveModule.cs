@@ -99,10 +99,10 @@ public class AutoSaveModule : EverestModule
 	/// </summary>
 	public static Strawberry GetGoldenBerry(Level level)
 	{
-		Player entity = level?.Tracker?.GetEntity<Player>();
-		if (((entity != null) ? entity.Leader?.Followers : null) != null)
+		Player player = level?.Tracker?.GetEntity<Player>();
+		if (((player != null) ? player.Leader?.Followers : null) != null)
 		{
-			foreach (Follower follower in entity.Leader.Followers)
+			foreach (Follower follower in player.Leader.Followers)
 			{
 				if (follower?.Entity is Strawberry { Golden: not false, Winged: false } strawberry)
 				{
@@ -194,30 +194,30 @@ public class AutoSaveModule : EverestModule
 		}
 		// Set when any input arrived this frame: keyboard, any mouse button, or an attached
 		// gamepad.
-		bool flag = false;
+		bool hadInput = false;
 		if (MInput.Keyboard.HasAnyInput())
 		{
-			flag = true;
+			hadInput = true;
 		}
 		else
 		{
 			MouseState currentState = MInput.Mouse.CurrentState;
 			if (currentState.LeftButton == ButtonState.Pressed || currentState.RightButton == ButtonState.Pressed || currentState.MiddleButton == ButtonState.Pressed || currentState.XButton1 == ButtonState.Pressed || currentState.XButton2 == ButtonState.Pressed)
 			{
-				flag = true;
+				hadInput = true;
 			}
 			else
 			{
 				foreach (MInput.GamePadData gamePad in MInput.GamePads)
 				{
-					if (gamePad.Attached && (flag = gamePad.HadInputThisFrame))
+					if (gamePad.Attached && (hadInput = gamePad.HadInputThisFrame))
 					{
 						break;
 					}
 				}
 			}
 		}
-		if (flag)
+		if (hadInput)
 		{
 			UserIdleTimer = 0.0;
 		}
@@ -225,11 +225,11 @@ public class AutoSaveModule : EverestModule
 		{
 			// Remembers whether the player was already idle, so the idle message logs once on
 			// crossing 30 seconds or whenever a save is waiting.
-			bool num = UserIdleTimer > 30.0;
+			bool wasIdle = UserIdleTimer > 30.0;
 			UserIdleTimer += Engine.RawDeltaTime;
 			if (UserIdleTimer > 30.0)
 			{
-				if (!num || TryToSave)
+				if (!wasIdle || TryToSave)
 				{
 					Log(LogLevel.Debug, "Update", "User is idle: " + TryToSave);
 				}
@@ -249,19 +249,19 @@ public class AutoSaveModule : EverestModule
 		}
 		// SaveEvery is in tens of seconds: the default 36 gives 360 seconds, and 0 turns periodic
 		// saving off.
-		int num2 = Settings.SaveEvery * 10;
-		if (num2 > 0 && AutosaveTimer > (double)num2)
+		int saveInterval = Settings.SaveEvery * 10;
+		if (saveInterval > 0 && AutosaveTimer > (double)saveInterval)
 		{
 			// Subtracting instead of zeroing keeps the overshoot for the next interval.
-			AutosaveTimer -= num2;
+			AutosaveTimer -= saveInterval;
 			if (Settings.AvoidDuringGameplay)
 			{
-				Log(LogLevel.Debug, "Update", "Queueing autosave after  " + num2 + " seconds");
+				Log(LogLevel.Debug, "Update", "Queueing autosave after  " + saveInterval + " seconds");
 				TryToSave = true;
 			}
 			else
 			{
-				Log(LogLevel.Debug, "Update", "Auto saving after " + num2 + " seconds");
+				Log(LogLevel.Debug, "Update", "Auto saving after " + saveInterval + " seconds");
 				TrySave(level);
 			}
 			return;
@@ -362,25 +362,25 @@ public class AutoSaveModule : EverestModule
 		}
 		// The new button goes just above the first button whose label matches the localized
 		// save-and-quit text; if none matches, it goes at the end.
-		int num = -1;
+		int index = -1;
 		string label = Dialog.Clean("menu_pause_savequit");
 		Log(LogLevel.Debug, "Create_Paws", "Checking for: " + label);
 		for (int i = 0; i < menu.Items.Count; i++)
 		{
 			if (menu.Items[i] is TextMenu.Button button && !(button.Label != label))
 			{
-				num = i;
+				index = i;
 				break;
 			}
 		}
-		Log(LogLevel.Debug, "Create_Paws", "Found position: " + num);
-		if (num < 0)
+		Log(LogLevel.Debug, "Create_Paws", "Found position: " + index);
+		if (index < 0)
 		{
-			num = menu.Items.Count;
+			index = menu.Items.Count;
 		}
 		// One time in 512, a different dialog key is used for the label.
-		string text = ((System.Random.Shared.Next(512) == 0) ? "eldazo_autosave_save_or_whatever_egg" : "eldazo_autosave_save_or_whatever");
-		menu.Insert(num, new TextMenu.Button(Dialog.Clean(text)).Pressed(delegate
+		string labelKey = ((System.Random.Shared.Next(512) == 0) ? "eldazo_autosave_save_or_whatever_egg" : "eldazo_autosave_save_or_whatever");
+		menu.Insert(index, new TextMenu.Button(Dialog.Clean(labelKey)).Pressed(delegate
 		{
 			// Saves at once without the cooldown, then closes the pause menu.
 			TrySave(level, 0f, ignoreMin: true);
