@@ -100,11 +100,11 @@ public class AutoSaveModule : EverestModule
 	public static Strawberry GetGoldenBerry(Level level)
 	{
 		Player player = level?.Tracker?.GetEntity<Player>();
-		if (((player != null) ? player.Leader?.Followers : null) != null)
+		if (player?.Leader?.Followers != null)
 		{
 			foreach (Follower follower in player.Leader.Followers)
 			{
-				if (follower?.Entity is Strawberry { Golden: not false, Winged: false } strawberry)
+				if (follower?.Entity is Strawberry { Golden: true, Winged: false } strawberry)
 				{
 					return strawberry;
 				}
@@ -147,9 +147,7 @@ public class AutoSaveModule : EverestModule
 	{
 		if (!ignoreMin && LastSaveTime.HasValue)
 		{
-			TimeSpan? timeSpan = DateTime.UtcNow - LastSaveTime;
-			TimeSpan timeSpan2 = TimeSpan.FromSeconds(Settings.MinimumTime);
-			if (timeSpan < timeSpan2)
+			if (DateTime.UtcNow - LastSaveTime < TimeSpan.FromSeconds(Settings.MinimumTime))
 			{
 				Log(LogLevel.Debug, "Save", "Can't save yet because we are on cooldown");
 				TryToSave = true;
@@ -250,7 +248,7 @@ public class AutoSaveModule : EverestModule
 		// SaveEvery is in tens of seconds: the default 36 gives 360 seconds, and 0 turns periodic
 		// saving off.
 		int saveInterval = Settings.SaveEvery * 10;
-		if (saveInterval > 0 && AutosaveTimer > (double)saveInterval)
+		if (saveInterval > 0 && AutosaveTimer > saveInterval)
 		{
 			// Subtracting instead of zeroing keeps the overshoot for the next interval.
 			AutosaveTimer -= saveInterval;
@@ -269,7 +267,7 @@ public class AutoSaveModule : EverestModule
 		Vector2? respawnPoint = level.Session.RespawnPoint;
 		// Stops here when both points are null or both hold the same value. A change seen after
 		// the periodic branch returned is picked up next frame.
-		if (!(respawnPoint.HasValue != LastRespawn.HasValue) && (!respawnPoint.HasValue || !(respawnPoint.GetValueOrDefault() != LastRespawn.GetValueOrDefault())))
+		if (respawnPoint == LastRespawn)
 		{
 			return;
 		}
@@ -310,8 +308,7 @@ public class AutoSaveModule : EverestModule
 		// so the save carries on there.
 		if (SaveEntity != null)
 		{
-			Coroutine saveCoroutine = SaveCoroutine;
-			if (saveCoroutine != null && !saveCoroutine.ended)
+			if (SaveCoroutine != null && !SaveCoroutine.ended)
 			{
 				level.Add(SaveEntity);
 			}
@@ -367,7 +364,7 @@ public class AutoSaveModule : EverestModule
 		Log(LogLevel.Debug, "Create_Paws", "Checking for: " + label);
 		for (int i = 0; i < menu.Items.Count; i++)
 		{
-			if (menu.Items[i] is TextMenu.Button button && !(button.Label != label))
+			if (menu.Items[i] is TextMenu.Button button && button.Label == label)
 			{
 				index = i;
 				break;
@@ -379,7 +376,7 @@ public class AutoSaveModule : EverestModule
 			index = menu.Items.Count;
 		}
 		// One time in 512, a different dialog key is used for the label.
-		string labelKey = ((System.Random.Shared.Next(512) == 0) ? "eldazo_autosave_save_or_whatever_egg" : "eldazo_autosave_save_or_whatever");
+		string labelKey = (System.Random.Shared.Next(512) == 0) ? "eldazo_autosave_save_or_whatever_egg" : "eldazo_autosave_save_or_whatever";
 		menu.Insert(index, new TextMenu.Button(Dialog.Clean(labelKey)).Pressed(delegate
 		{
 			// Saves at once without the cooldown, then closes the pause menu.
